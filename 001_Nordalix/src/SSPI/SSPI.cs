@@ -52,7 +52,7 @@ public struct SecBuffer : IDisposable
 	public SecBuffer(int bufferSize)
 	{
 		this.cbBuffer = bufferSize;
-		this.BufferType = (int) SecBufferType.Token;
+		this.BufferType = (int) SecBufferType.SECBUFFER_TOKEN;
 		// The memory is not zeroed, so its contents are undefined until something writes them.
 		// This struct owns the block, and only Dispose frees it.
 		this.pvBuffer = Marshal.AllocHGlobal(bufferSize);
@@ -75,7 +75,7 @@ public struct SecBuffer : IDisposable
 		// A null array fails here with a NullReferenceException. An empty array is allowed and
 		// yields a zero-length allocation, which the remarks above rely on.
 		this.cbBuffer = secBufferBytes.Length;
-		this.BufferType = (int) SecBufferType.Token;
+		this.BufferType = (int) SecBufferType.SECBUFFER_TOKEN;
 		// The bytes are copied into unmanaged memory so native code gets memory that cannot move.
 		// The caller's array is not referenced afterwards.
 		this.pvBuffer = Marshal.AllocHGlobal(this.cbBuffer);

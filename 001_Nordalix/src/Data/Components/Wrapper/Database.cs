@@ -123,7 +123,7 @@ namespace Nordalix.Data.Components.Wrapper
 							Items = batch,
 							Async = updateMode == ldcUpdateModeEnum.ldcUpdateModeBatchAsync
 						},
-						timeOutCount: 1);
+						maxSendAttempts: 1);
 			}
 			catch (Exception firstException)
 			{
@@ -137,7 +137,7 @@ namespace Nordalix.Data.Components.Wrapper
 							new
 							{
 								Content = item.Content
-							}, timeOutCount: 1);
+							}, maxSendAttempts: 1);
 					}
 					if (updateMode == ldcUpdateModeEnum.ldcUpdateModeBatch || updateMode == ldcUpdateModeEnum.ldcUpdateModeBatchAsync)
 					{

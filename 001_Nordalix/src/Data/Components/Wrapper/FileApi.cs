@@ -11,7 +11,7 @@ using System.Net;
 using System.Runtime.InteropServices;
 using System.Xml.Linq;
 
-using Nordalix.Data.Components.Wrapper.Relay;
+using static Nordalix.Data.Components.Wrapper.Relay;
 
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;

@@ -1,5 +1,5 @@
 using System.Runtime.InteropServices;
-using Nordalix.Data.Components.Relay;
+using static Nordalix.Data.Components.Wrapper.Relay;
 
 namespace Nordalix.Data.Components.Wrapper
 {

@@ -11,6 +11,25 @@ using Nordalix.LDC.Interop;
 
 namespace Nordalix.Data.Components.Wrapper
 {
+	/// <summary>
+	/// Lets a COM client release the back-end object before the wrapper itself is released.
+	/// </summary>
+	[ComVisible(true), InterfaceType(ComInterfaceType.InterfaceIsDual)]
+	[Guid("9573EC02-B69B-496C-9FA7-180AA24A69F1")]
+	public interface IDestroy
+	{
+		void Destroy();
+	}
+
+	[ComVisible(true), InterfaceType(ComInterfaceType.InterfaceIsDual)]
+	[Guid("933513E7-DD42-4D48-9EDE-7BE2D10DFBD0")]
+	public interface IAttribute : IDestroy
+	{
+		string get_BasicXML(string XPath);
+		string get_DatabaseXML();
+		string get_XML();
+	}
+
 	[ComVisible(true), InterfaceType(ComInterfaceType.InterfaceIsDual)]
 	[Guid("9717F5B4-3372-47E0-A3E1-6243B4D66FA6")]
 	public interface IDataAccess : IDestroy

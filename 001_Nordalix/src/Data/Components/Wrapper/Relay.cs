@@ -38,7 +38,7 @@ namespace Nordalix.Data.Components.Wrapper
 
             static TimeSpan ConnectionTimeout = TimeSpan.FromSeconds(300);
 
-            static string UserAgent;
+            internal static string UserAgent;
 
             private string _traceId;
             static readonly System.Random backOffJitter = new System.Random();
@@ -77,7 +77,7 @@ namespace Nordalix.Data.Components.Wrapper
                 var lime = Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) ?? string.Empty, "lime.exe");
 
                 UserAgent = string.Empty;
-                if (File.Exists(lime)) {
+                if (System.IO.File.Exists(lime)) {
                     UserAgent += " lime.exe/" + FileVersionInfo.GetVersionInfo(lime).ProductVersion;
                 }
 
@@ -102,7 +102,7 @@ namespace Nordalix.Data.Components.Wrapper
                 ServicePointManager.Expect100Continue = false;
                 ServicePointManager.SetTcpKeepAlive(true, 60 * 1000, 1000);
                 ServicePointManager.DnsRefreshTimeout = 60 * 1000;
-                ServicePointManager.EnableDnsRoundRobin = true;
+                try { ServicePointManager.EnableDnsRoundRobin = true; } catch (NotImplementedException) { }
                 ServicePointManager.MaxServicePointIdleTime = 60 * 1000;
             }
 

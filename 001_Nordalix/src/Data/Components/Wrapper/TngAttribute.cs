@@ -12,12 +12,12 @@ namespace Nordalix.Data.Components.Wrapper
 
 		public string get_BasicXML(string XPath)
 		{
-			return this.Relay.CallMethod<string>("get_BasicXML", new { XPath }, null, null, null, userCallback: true, updateStatusBar: true);
+			return this.Relay.CallMethod<string>("get_BasicXML", new { XPath }, null, null, null);
 		}
 
 		public string get_DatabaseXML()
 		{
-			return this.Relay.CallMethod<string>("get_DatabaseXML", null, userCallback: true, updateStatusBar: true);
+			return this.Relay.CallMethod<string>("get_DatabaseXML", null);
 		}
 
 		/// <summary>
@@ -25,7 +25,7 @@ namespace Nordalix.Data.Components.Wrapper
 		/// </summary>
 		public string XML()
 		{
-			return this.Relay.CallMethod<string>("XML", null, userCallback: true, updateStatusBar: true);
+			return this.Relay.CallMethod<string>("XML", null);
 		}
 
 	

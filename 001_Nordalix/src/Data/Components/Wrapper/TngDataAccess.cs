@@ -1,5 +1,6 @@
 using System;
 using System.Runtime.InteropServices;
+using Nordalix.LDC.Interop;
 
 namespace Nordalix.Data.Components.Wrapper
 {
@@ -58,7 +59,7 @@ namespace Nordalix.Data.Components.Wrapper
 			if (cacheEntry.Result == null)
 			{
 				string generatedTraceId = InjectTraceId(ref Query);
-				cacheEntry.Result = Relay.CallMethodXmlResponse("GetXMLData", new { SessionIdentifier, Query }, traceid: generatedTraceId);
+				cacheEntry.Result = Relay.CallMethodXmlResponse("GetXMLData", new { SessionIdentifier, Query }, traceId: generatedTraceId);
 			}
 			return cacheEntry.Result;
 		}
@@ -66,7 +67,7 @@ namespace Nordalix.Data.Components.Wrapper
 		{
 			SessionIdentifier = SafeSessionIdentifier(SessionIdentifier);
 			string generatedTraceId = InjectTraceId(ref Query);
-			return Relay.CallMethodXmlResponse("GetXMLDataDistributed", new { SessionIdentifier, Query, Extras }, traceid: generatedTraceId);
+			return Relay.CallMethodXmlResponse("GetXMLDataDistributed", new { SessionIdentifier, Query, Extras }, traceId: generatedTraceId);
 		}
 		public object GetXMLFieldOptions(object Field, object Parameters, string SessionIdentifier, object Table)
 		{
@@ -106,13 +107,13 @@ namespace Nordalix.Data.Components.Wrapper
 
 				return Relay.ServerRequest("Search", "GET", requestUrl, null, null, false, true, null, null, generatedTraceId).JSon;
 			}
-			return Relay.CallMethod<string>("GetXMLFullTextQueryData", new { SessionIdentifier, Query, IncludeMetaData }, traceid: generatedTraceId);
+			return Relay.CallMethod<string>("GetXMLFullTextQueryData", new { SessionIdentifier, Query, IncludeMetaData }, traceId: generatedTraceId);
 		}
 		public object GetXMLDataCompressed(string Query, string SessionIdentifier, ldcXMLFormatEnum Format)
 		{
 			SessionIdentifier = SafeSessionIdentifier(SessionIdentifier);
 			string generatedTraceId = InjectTraceId(ref Query);
-			return Relay.CallMethod<object>("GetXMLDataCompressed", new { SessionIdentifier, Query, Format }, traceid: generatedTraceId);
+			return Relay.CallMethod<object>("GetXMLDataCompressed", new { SessionIdentifier, Query, Format }, traceId: generatedTraceId);
 		}
 		public object GetXMLFieldOptionsCompressed(object Field, object Parameters, string SessionIdentifier, ldcXMLFormatEnum Format, object Table)
 		{

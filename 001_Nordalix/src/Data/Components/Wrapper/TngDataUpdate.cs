@@ -47,7 +47,7 @@ namespace Nordalix.Data.Components.Wrapper
 			SessionIdentifier = SafeSessionIdentifier(SessionIdentifier);
 			try
 			{
-				var result = Relay.CallMethod<string[]>("ExecuteProcedure", new { SessionIdentifier, XML, Async }, timeout: timeout, logging: logging, traceid: traceId);
+				var result = Relay.CallMethod<string[]>("ExecuteProcedure", new { SessionIdentifier, XML, Async }, timeout: timeout, traceId: traceId);
 				if (result == null) return string.Empty;
 				if (2 == result.Length) XML = result[1];
 				return result[0];
@@ -68,7 +68,22 @@ namespace Nordalix.Data.Components.Wrapper
 			Options &= ~0x03;
 			SessionIdentifier = SafeSessionIdentifier(SessionIdentifier);
 			string generatedTraceId = InjectTraceId(ref XML);
-			return Relay.CallMethod<string>("UpdateXML", new { SessionIdentifier, XML, Options }, logging: 1, traceid: generatedTraceId);
+			return Relay.CallMethod<string>("UpdateXML", new { SessionIdentifier, XML, Options }, traceId: generatedTraceId);
+		}
+		public void AddBatchData(byte[] Data, bool IsFirstBatch)
+		{
+			Relay.CallMethod<object>("AddBatchData", new { Data, IsFirstBatch });
+		}
+		public string ExecuteBatchData(string SessionIdentifier, int Options)
+		{
+			SessionIdentifier = SafeSessionIdentifier(SessionIdentifier);
+			return Relay.CallMethod<string>("ExecuteBatchData", new { SessionIdentifier, Options });
+		}
+		public string UpdateXMLBatch(string XML, string SessionIdentifier)
+		{
+			SessionIdentifier = SafeSessionIdentifier(SessionIdentifier);
+			string generatedTraceId = InjectTraceId(ref XML);
+			return Relay.CallMethod<string>("UpdateXMLBatch", new { SessionIdentifier, XML }, traceId: generatedTraceId);
 		}
 		public void Destroy() { }
 	}

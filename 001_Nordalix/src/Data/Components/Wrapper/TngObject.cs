@@ -65,6 +65,14 @@ namespace Nordalix.Data.Components.Wrapper
             _relay = new Relay(progId);
         }
 
+        /// <summary>
+        /// GETs path below the API base, for example "server" as "/api/v1/server".
+        /// </summary>
+        public T Get<T>(string path, object payload, string parameters) where T : class
+        {
+            return _relay.Send<T>(Relay.Verbs.Get, Relay.ApiBase + path, payload, parameters);
+        }
+
         protected static string InjectTraceId(ref string xmlString)
         {
             // Format N gives 32 hex digits with no hyphens.

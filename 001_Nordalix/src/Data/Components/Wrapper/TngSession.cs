@@ -112,17 +112,17 @@ namespace Nordalix.Data.Components.Wrapper
 					break;
 			}
 			if (this.SessionIdentifier == SessionIdentifier)
-				Relay.CallMethodIgnoreResult("AddToLog", new { SessionIdentifier, Type, Source, Location, Number, Message}, mainThread: IsMainThread);
+				Relay.CallMethodIgnoreResult("AddToLog", new { SessionIdentifier, Type, Source, Location, Number, Message});
 		}
 
 		public ldcAccessEnum GetAccess(int idpolicy)
 			=> Relay.CallMethod<ldcAccessEnum>("GetAccess", new { idpolicy });
 
 		public Object GetDatabases(bool ExcludeSubscribers)
-			=> Relay.CallMethod<object[]>("GetDatabases", new { ExcludeSubscribers }, timeout: probeTimeout, tries: 1, critical: false);
+			=> Relay.CallMethod<object[]>("GetDatabases", new { ExcludeSubscribers }, timeout: probeTimeout, maxSendAttempts: 1);
 
 		public String GetDefaultDatabase()
-			=> Relay.CallMethod<String>("GetDefaultDatabase", timeout: probeTimeout, tries: 1, critical: false);
+			=> Relay.CallMethod<String>("GetDefaultDatabase", timeout: probeTimeout, maxSendAttempts: 1);
 		
 		bool GetServerToken(string tokenId, byte[] clientToken, out byte[] serverToken)
 		{
@@ -135,8 +135,7 @@ namespace Nordalix.Data.Components.Wrapper
 					token = Convert.ToBase64String(clientToken),
 				}),
 				timeout: probeTimeout,
-				tries: 1,
-				critical: false
+				maxSendAttempts: 1
 			);
 
 			serverToken = server.Token != null ? Convert.FromBase64String(server.Token) : null;
@@ -320,9 +319,9 @@ namespace Nordalix.Data.Components.Wrapper
 			{
 				try
 				{
-					Relay.Send("GET", Endpoints.ClientLogout, critical: true, acceptableFailures: SessionAlreadyEnded);
+					Relay.Send("GET", Endpoints.ClientLogout, expectedFailureStatuses: SessionAlreadyEnded);
 					System.Threading.Thread.Sleep(50);
-					Relay.Send("DELETE", Endpoints.Sessions, critical: true, acceptableFailures: SessionAlreadyEnded);
+					Relay.Send("DELETE", Endpoints.Sessions, expectedFailureStatuses: SessionAlreadyEnded);
 				}
 				catch (Exception) { }
 				finally

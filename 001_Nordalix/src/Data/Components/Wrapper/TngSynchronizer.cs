@@ -41,32 +41,32 @@ namespace Nordalix.Data.Components.Wrapper
 
 		public void AddSubscriber(string DataSource, string Database, string Username, string Password)
 		{
-			_relay.CallMethod<object>("AddSubscriber", new List<string> { "DataSource", "Database", "Username", "Password" }, new object[] { DataSource, Database, Username, Password });
+			_relay.CallMethod<object>("AddSubscriber", new { DataSource, Database, Username, Password });
 		}
 
 		public void BeginSynchronize(ldcSyncDirectionEnum Direction)
 		{
-			_relay.CallMethod<object>("BeginSynchronize", new List<string> { "Direction" }, new object[] { Direction });
+			_relay.CallMethod<object>("BeginSynchronize", new { Direction });
 		}
 
 		public void EndSynchronize()
 		{
-			_relay.CallMethod<object>("EndSynchronize", null, new object[] { });
+			_relay.CallMethod<object>("EndSynchronize");
 		}
 
 		public bool IsSubscriber(object Subscriber)
 		{
-			return _relay.CallMethod<bool>("IsSubscriber", new List<string> { "Subscriber" }, new object[] { Subscriber });
+			return _relay.CallMethod<bool>("IsSubscriber", new { Subscriber });
 		}
 
 		public void RemoveSubscriber()
 		{
-			_relay.CallMethod<object>("RemoveSubscriber", null, new object[] { });
+			_relay.CallMethod<object>("RemoveSubscriber");
 		}
 
 		public void ResetSubscriber(bool Full)
 		{
-			_relay.CallMethod<object>("ResetSubscriber", new List<string> { "Full" }, new object[] { Full });
+			_relay.CallMethod<object>("ResetSubscriber", new { Full });
 
 		}
 

@@ -14,7 +14,7 @@ namespace Nordalix.Data.Components.Wrapper
 			_relay.CallMethod<object>("ActivateServer", new
 			{
 				Database
-			}, userCallback: true, updateStatusBar: true);
+			});
 		}
 
 		public void AddDatabase(object Name, string InitialCatalog, string Datasource, string UserID, string Password)
@@ -26,7 +26,7 @@ namespace Nordalix.Data.Components.Wrapper
 				Datasource = Datasource,
 				UserID = UserID,
 				Password = Password
-			}, userCallback: true, updateStatusBar: true);
+			});
 		}
 
 		public void AddDatabase2(string Database, string Settings)
@@ -35,7 +35,7 @@ namespace Nordalix.Data.Components.Wrapper
 			{
 				Database = Database,
 				Settings = Settings
-			}, userCallback: true, updateStatusBar: true);
+			});
 		}
 
 		public void CreateDatabase(object Database, bool ForReplication)
@@ -44,7 +44,7 @@ namespace Nordalix.Data.Components.Wrapper
 			{
 				Database = Database,
 				ForReplication = ForReplication
-			}, userCallback: true, updateStatusBar: true);
+			});
 		}
 
 		public bool DatabaseIsConnected(object Database, string Datasource, string UserID, string Password, bool RaiseError)
@@ -56,7 +56,7 @@ namespace Nordalix.Data.Components.Wrapper
 				UserID = UserID,
 				Password = Password,
 				RaiseError = RaiseError
-			}, userCallback: true, updateStatusBar: true);
+			});
 		}
 
 		public bool DatabaseIsRegistered(object Database)
@@ -64,7 +64,7 @@ namespace Nordalix.Data.Components.Wrapper
 			return _relay.CallMethod<bool>("DatabaseIsRegistered", new
 			{
 				Database = Database
-			}, userCallback: true, updateStatusBar: true);
+			});
 		}
 
 		public void DropDatabase(object Database)
@@ -72,7 +72,7 @@ namespace Nordalix.Data.Components.Wrapper
 			_relay.CallMethod<object>("DropDatabase", new
 			{
 				Database = Database
-			}, userCallback: true, updateStatusBar: true);
+			});
 		}
 
 		/// <summary>
@@ -80,7 +80,7 @@ namespace Nordalix.Data.Components.Wrapper
 		/// </summary>
 		public int GetDatabaseVersion(object Database)
 		{
-			return _relay.CallMethod<int>("GetDatabaseVersion", new { Database }, userCallback: true, updateStatusBar: true);
+			return _relay.CallMethod<int>("GetDatabaseVersion", new { Database });
 		}
 
 		public string get_DatabaseXML(string Database)
@@ -88,7 +88,7 @@ namespace Nordalix.Data.Components.Wrapper
 			return _relay.CallMethod<string>("DatabaseXML", new
 			{
 				Database = Database
-			}, userCallback: true, updateStatusBar: true);
+			});
 		}
 
 		public string get_DatabasesXML(string XPath)
@@ -96,7 +96,7 @@ namespace Nordalix.Data.Components.Wrapper
 			return _relay.CallMethod<string>("DatabasesXML", new
 			{
 				XPath = XPath
-			}, userCallback: true, updateStatusBar: true);
+			});
 		}
 
 		public void RegisterDatabase(object Database)
@@ -104,7 +104,7 @@ namespace Nordalix.Data.Components.Wrapper
 			_relay.CallMethod<object>("RegisterDatabase", new
 			{
 				Database = Database
-			}, userCallback: true, updateStatusBar: true);
+			});
 		}
 
 		public void RemoveDatabase(object Database)
@@ -112,7 +112,7 @@ namespace Nordalix.Data.Components.Wrapper
 			_relay.CallMethod<object>("RemoveDatabase", new
 			{
 				Database = Database
-			}, userCallback: true, updateStatusBar: true);
+			});
 		}
 
 		public bool ServerIsActive(object Database)
@@ -120,7 +120,7 @@ namespace Nordalix.Data.Components.Wrapper
 			return _relay.CallMethod<bool>("ServerIsActive", new
 			{
 				Database = Database
-			}, userCallback: true, updateStatusBar: true);
+			});
 		}
 
 		public void UnregisterDatabase(object Database)
@@ -128,7 +128,7 @@ namespace Nordalix.Data.Components.Wrapper
 			_relay.CallMethod<object>("UnregisterDatabase", new
 			{
 				Database = Database
-			}, userCallback: true, updateStatusBar: true);
+			});
 		}
 
 		public void UpdateDatabase(object Database, object Attribute, ref object Value)
@@ -138,12 +138,12 @@ namespace Nordalix.Data.Components.Wrapper
 				Database = Database,
 				Attribute = Attribute,
 				Value = Value
-			}, userCallback: true, updateStatusBar: true);
+			});
 		}
 		
 		public string GetHostingUsers()
 		{
-			return _relay.CallMethod<string>("GetHostingUsers", null, userCallback: true, updateStatusBar: true);
+			return _relay.CallMethod<string>("GetHostingUsers", null);
 		}
 	}
 }

@@ -5,7 +5,7 @@ using System.Net;
 using System.Text;
 using System.Threading;
 using System.Runtime.InteropServices;
-using Nordalix.Data.Components.Relay;
+using static Nordalix.Data.Components.Wrapper.Relay;
 using Nordalix.Hosting.Models;
 using Nordalix.Web;
 using Newtonsoft.Json;
@@ -35,7 +35,7 @@ namespace Nordalix.Data.Components.Wrapper.Classes
 			request.KeepAlive = true;
 			request.Timeout = (int)new TimeSpan(0, 5, 0).TotalMilliseconds;
 			request.UserAgent = BackgroundData.UserAgent;
-			if (BackgroundData.SkipCertificateValidation(request.RequestUri))
+			if (SkipCertificateValidation(request.RequestUri))
 			{
 				request.ServerCertificateValidationCallback = delegate (object sender, X509Certificate certificate, X509Chain chain, SslPolicyErrors errors) { return true; };
 			}

@@ -36,7 +36,7 @@ namespace Nordalix.Data.Components.Wrapper
 			{
 				Relay.CallMethod<object>("RemoveFile", new { File, Timestamp });
 			}
-			catch (FileNotFoundException ex)
+			catch (Exception ex) when (ex is FileNotFoundException || ex.InnerException is FileNotFoundException)
 			{
 				Trace.WriteLine($"Ignored removal of non-existing file \"{File}\". ({ex})");
 			}

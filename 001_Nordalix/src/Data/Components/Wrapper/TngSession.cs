@@ -290,7 +290,7 @@ namespace Nordalix.Data.Components.Wrapper
 					Connect(resp);
 					success = true;
 				}
-				catch (System.IO.FileNotFoundException fnfe)
+				catch (Exception fnfe) when (fnfe is System.IO.FileNotFoundException || fnfe.InnerException is System.IO.FileNotFoundException)
 				{
 					throw new Relay.RelayException(fnfe.Message, fnfe, -2130558207);
 				}

@@ -17,7 +17,7 @@ namespace Nordalix.Data.Tests
 
 		public Crm()
 		{
-			Server = new CrmServer(FreePort(), Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "data.json"));
+			Server = new CrmServer(FreePort(), Path.Combine(Path.GetDirectoryName(typeof(Crm).Assembly.Location), "data.json"));
 		}
 
 		public static int FreePort()

@@ -45,7 +45,7 @@ namespace Nordalix.Data.Tests
 			{
 				listener.Prefixes.Add($"http://127.0.0.1:{port}/");
 				listener.Start();
-				ThreadPool.QueueUserWorkItem(_ =>
+				new Thread(() =>
 				{
 					while (listener.IsListening)
 					{
@@ -59,7 +59,7 @@ namespace Nordalix.Data.Tests
 						}
 						catch (Exception) { }
 					}
-				});
+				}) { IsBackground = true }.Start();
 
 				var error = Assert.ThrowsAny<Exception>(() => new Relay("LDC.Session") { Server = $"http://127.0.0.1:{port}/" }.CallMethod<object>("Refresh"));
 				Assert.Equal(4, attempts);

@@ -137,7 +137,7 @@ namespace Nordalix.Data.Components.Wrapper
 							new
 							{
 								Content = item.Content
-							}, maxSendAttempts: 1);
+							}, fireAndForget: false, maxSendAttempts: 1);
 					}
 					if (updateMode == ldcUpdateModeEnum.ldcUpdateModeBatch || updateMode == ldcUpdateModeEnum.ldcUpdateModeBatchAsync)
 					{

@@ -59,7 +59,8 @@ namespace LDE
 		lkDocumentViewerSupportsExtension = 1,
 		lkDocumentViewerSupportsOpen = 2,
 		lkDocumentViewerSupportsPrintOut = 3,
-		lkDocumentViewerSupportsEdit = 4
+		lkDocumentViewerSupportsEdit = 4,
+		lkDocumentViewerSupportsPrintDialog = 5
 	}
 	[TypeLibType(TypeLibTypeFlags.FDispatchable)]
 	public enum EvalTypeEnum // Name for .NET

@@ -259,7 +259,7 @@ namespace Nordalix.MicrosoftOffice
 			}
 
 			// Print Document
-			if (type == DocumentViewerSupportsEnum.lkDocumentViewerSupportsPrint ||
+			if (type == DocumentViewerSupportsEnum.lkDocumentViewerSupportsPrintOut ||
 				type ==
 				DocumentViewerSupportsEnum.lkDocumentViewerSupportsPrintDialog)
 			{

@@ -27,7 +27,7 @@ namespace Nordalix.MicrosoftOffice
 
 		public void Log(Exception e)
 		{
-			Log(String.Empty, e);
+			Log(e, String.Empty);
 		}
 
 		public void Log(Exception e, string message, params object[] args)

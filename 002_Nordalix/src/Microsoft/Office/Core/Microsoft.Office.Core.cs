@@ -16,6 +16,12 @@ namespace Microsoft.Office.Core
 get; }
     }
 
+    [TypeIdentifier, Guid("000C0300-0000-0000-C000-000000000046")]
+    [ComImport]
+    public interface _IMsoDispObj
+    {
+    }
+
     [TypeIdentifier("2df8d04c-5bfa-101b-bde5-00aa0044de52", "Microsoft.Office.Core.MsoAutomationSecurity")]
     public enum MsoAutomationSecurity
     {

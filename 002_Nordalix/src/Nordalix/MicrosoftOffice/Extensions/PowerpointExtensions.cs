@@ -4,6 +4,7 @@
  */
 using Microsoft.Office.Core;
 using Microsoft.Office.Interop.PowerPoint;
+using Shape = Microsoft.Office.Interop.PowerPoint.Shape;
 
 namespace Nordalix.MicrosoftOffice.Extensions
 {

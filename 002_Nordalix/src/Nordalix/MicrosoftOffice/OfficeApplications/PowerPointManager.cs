@@ -38,6 +38,29 @@ namespace Nordalix.MicrosoftOffice.OfficeApplications
             _mOpenPresentations = new Dictionary<string, Presentation>();
         }
 
+		#region Opening
+
+		/// <summary>
+		/// Opens the file in a PowerPoint that shows its window, and keeps it in _mOpenPresentations
+		/// until PowerPoint closes it, which drops it from there and calls onClose.
+		/// </summary>
+		public void OpenDocument(string fileName, bool readOnly, Action onClose = null)
+		{
+			fileName.VerifyFileName();
+			var app = new Microsoft.Office.Interop.PowerPoint.Application();
+			app.Visible = MsoTriState.msoTrue;
+			var presentation = app.Presentations.Open(fileName, readOnly.AsTriState(), MsoTriState.msoFalse, MsoTriState.msoTrue);
+			_mOpenPresentations[fileName] = presentation;
+			app.PresentationClose += closed =>
+			{
+				if (closed != presentation) return;
+				_mOpenPresentations.Remove(fileName);
+				onClose?.Invoke();
+			};
+		}
+
+		#endregion
+
 		#region Printing
 
 		public void PrintDocument(string fileName)
@@ -193,9 +216,9 @@ namespace Nordalix.MicrosoftOffice.OfficeApplications
 			{
 				// Cells reached by these loops (indexes start at 1) go back through this method,
 				// so their names and text are handled the same way.
-				for (int row = 1; row < shape.Table.Rows.Count; row++)
+				for (int row = 1; row <= shape.Table.Rows.Count; row++)
 				{
-					for (int col = 1; col < shape.Table.Columns.Count; col++)
+					for (int col = 1; col <= shape.Table.Columns.Count; col++)
 					{
 						_DoReplacementInShape(shape.Table.Cell(row, col).Shape, replacer);
 					}

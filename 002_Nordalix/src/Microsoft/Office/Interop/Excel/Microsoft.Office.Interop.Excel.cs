@@ -108,6 +108,11 @@ get; }
         Workbook Open([MarshalAs(UnmanagedType.BStr), In] string Filename, [In, Optional, MarshalAs(UnmanagedType.Struct)] object UpdateLinks, [In, Optional, MarshalAs(UnmanagedType.Struct)] object ReadOnly, [MarshalAs(UnmanagedType.Struct), In, Optional] object Format, [MarshalAs(UnmanagedType.Struct), In, Optional] object Password, [MarshalAs(UnmanagedType.Struct), Optional, In] object WriteResPassword, [In, Optional, MarshalAs(UnmanagedType.Struct)] object IgnoreReadOnlyRecommended, [In, Optional, MarshalAs(UnmanagedType.Struct)] object Origin, [MarshalAs(UnmanagedType.Struct), In, Optional] object Delimiter, [In, Optional, MarshalAs(UnmanagedType.Struct)] object Editable, [In, Optional, MarshalAs(UnmanagedType.Struct)] object Notify, [In, Optional, MarshalAs(UnmanagedType.Struct)] object Converter, [MarshalAs(UnmanagedType.Struct), Optional, In] object AddToMru, [In, Optional, MarshalAs(UnmanagedType.Struct)] object Local, [In, Optional, MarshalAs(UnmanagedType.Struct)] object CorruptLoad);
     }
 
+    [TypeIdentifier, ComImport, Guid("000208DA-0000-0000-C000-000000000046")]
+    public interface Workbook
+    {
+    }
+
     [TypeIdentifier("00020813-0000-0000-c000-000000000046", "Microsoft.Office.Interop.Excel.XlReferenceStyle")]
     public enum XlReferenceStyle
     {

@@ -128,7 +128,7 @@ namespace CrmStandIn
 				{
 					lock (State.Sync)
 					{
-						var db = State.Data["databases"][m.Groups[1].Value] ?? throw new CrmError(404, $"Unknown database '{m.Groups[1].Value}'.");
+						var db = State.Db(m.Groups[1].Value);
 						Json(response, new JObject { ["display_name"] = db["display_name"], ["features"] = db["features"], ["tz-info"] = db["tz-info"] });
 					}
 					return;

@@ -51,7 +51,7 @@ namespace CrmStandIn
 			Data = JObject.Parse(File.ReadAllText(dataFile));
 		}
 
-		JObject Db(string name) => Data["databases"][name ?? ""] as JObject ?? throw new CrmError(404, $"Unknown database '{name}'.");
+		public JObject Db(string name) => Data["databases"][name ?? ""] as JObject ?? throw new CrmError(404, $"Unknown database '{name}'.");
 		JArray Users(Session s) => (JArray)Db(s.Database)["users"];
 		static string Text(JToken token) => token == null || token.Type == JTokenType.Null ? "" : token.ToString();
 

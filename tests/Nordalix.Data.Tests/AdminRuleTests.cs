@@ -78,10 +78,11 @@ namespace Nordalix.Data.Tests
 		public void DatabaseMetadataReadsFeaturesAsAListOrAnObjectAndDefaultsTheTimeZone()
 		{
 			var features = _crm.Server.State.Data["databases"]["sales"];
-			features["features"] = JObject.Parse("{\"import\": {\"url\": \"/sales/import/\", \"title\": \"Import\"}}");
+			features["features"] = JObject.Parse("{\"import\": {\"url\": \"/sales/import/\", \"title\": \"Import\"}, \"export\": {\"url\": \"export/\"}}");
 			features["tz-info"].Parent.Remove();
 			var metadata = new DatabaseMetadata { Server = _crm.Url, SessionIdentifier = _id };
 			Assert.Contains($"<feature name=\"import\" url=\"{_crm.Server.Url}sales/import/\" title=\"Import\" />", metadata.GetFeatures());
+			Assert.Contains($"<feature name=\"export\" url=\"{_crm.Server.Url}export/\" />", metadata.GetFeatures());
 			Assert.Equal("<tz-info tz-name=\"undefined\" />", metadata.GetTimezoneInfo());
 		}
 	}

@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
+using System.Threading;
 using CrmStandIn;
 using Nordalix.Data.Components.Wrapper;
 
@@ -25,6 +26,30 @@ namespace Nordalix.Data.Tests
 			var probe = new TcpListener(IPAddress.Loopback, 0);
 			probe.Start();
 			try { return ((IPEndPoint)probe.LocalEndpoint).Port; } finally { probe.Stop(); }
+		}
+
+		/// <summary>
+		/// Answers every request on a free loopback port the same way until disposed.
+		/// </summary>
+		public static HttpListener Answer(Action<HttpListenerResponse> answer, out string url)
+		{
+			var listener = new HttpListener();
+			listener.Prefixes.Add(url = $"http://127.0.0.1:{FreePort()}/");
+			listener.Start();
+			new Thread(() =>
+			{
+				while (listener.IsListening)
+				{
+					try
+					{
+						var response = listener.GetContext().Response;
+						answer(response);
+						response.Close();
+					}
+					catch (Exception) { }
+				}
+			}) { IsBackground = true }.Start();
+			return listener;
 		}
 
 		public Session Login(out string sessionId, string user = "admin", string password = "secret")

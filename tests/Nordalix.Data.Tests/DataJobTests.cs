@@ -61,10 +61,14 @@ namespace Nordalix.Data.Tests
 			var session = _crm.Login(out var id);
 			var manager = new SessionManager();
 			Assert.Contains("crm-session=" + id, manager.GetCookieHeader(_crm.Server.Url));
+			Assert.Contains(id, manager.GetCookies(_crm.Server.Url));
 
 			session.Logout(id);
 
 			Assert.Equal("", manager.GetCookieHeader(_crm.Server.Url));
+			var removed = JObject.Parse(manager.GetCookies(_crm.Server.Url))["cookies"].Single();
+			Assert.Equal("crm-session", (string)removed["name"]);
+			Assert.Equal(0, (double)removed["expires"]);
 			var error = Assert.ThrowsAny<Exception>(() => new DataAccess { Server = _crm.Url, SessionIdentifier = id }.GetXMLData("<query table='person'/>", id));
 			Assert.Equal(unchecked((int)0x8102438A), error.HResult);
 		}

@@ -39,31 +39,35 @@ namespace Nordalix.Data.Tests
 		[Fact]
 		public void RelayRetriesA503AndGivesUpAfterFourAttempts()
 		{
-			var port = Crm.FreePort();
 			var attempts = 0;
-			using (var listener = new HttpListener())
+			using (Crm.Answer(response =>
 			{
-				listener.Prefixes.Add($"http://127.0.0.1:{port}/");
-				listener.Start();
-				new Thread(() =>
-				{
-					while (listener.IsListening)
-					{
-						try
-						{
-							var context = listener.GetContext();
-							Interlocked.Increment(ref attempts);
-							context.Response.StatusCode = 503;
-							context.Response.AddHeader("Retry-After", "0");
-							context.Response.Close();
-						}
-						catch (Exception) { }
-					}
-				}) { IsBackground = true }.Start();
-
-				var error = Assert.ThrowsAny<Exception>(() => new Relay("LDC.Session") { Server = $"http://127.0.0.1:{port}/" }.CallMethod<object>("Refresh"));
+				Interlocked.Increment(ref attempts);
+				response.StatusCode = 503;
+				response.AddHeader("Retry-After", "0");
+			}, out var url))
+			{
+				var error = Assert.ThrowsAny<Exception>(() => new Relay("LDC.Session") { Server = url }.CallMethod<object>("Refresh"));
 				Assert.Equal(4, attempts);
 				Assert.Equal(unchecked((int)0x80048014), error.HResult);
+			}
+		}
+
+		[Fact]
+		public void RelayKeepsAnIntermittentLdcErrorThatCarriesARecommendation()
+		{
+			var body = Encoding.UTF8.GetBytes("{\"type\":\"ldc\",\"hresult\":\"0x8007000E\",\"message\":\"Not enough memory.\",\"Recommendation\":\"Close other programs.\"}");
+			using (Crm.Answer(response =>
+			{
+				response.StatusCode = 500;
+				response.ContentType = "application/json";
+				response.OutputStream.Write(body, 0, body.Length);
+			}, out var url))
+			{
+				var error = Assert.ThrowsAny<Exception>(() => new Relay("LDC.Session") { Server = url }.CallMethod<object>("Refresh", maxSendAttempts: 1));
+				var intermittent = Assert.IsType<Relay.IntermittentException>(error.InnerException);
+				Assert.Equal(unchecked((int)0x8007000E), intermittent.HResult);
+				Assert.Equal("Not enough memory.", intermittent.Message);
 			}
 		}
 

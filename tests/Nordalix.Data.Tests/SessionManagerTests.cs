@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using Nordalix.Data.Components.Wrapper;
 using Newtonsoft.Json.Linq;
 using Xunit;
@@ -48,6 +49,29 @@ namespace Nordalix.Data.Tests
 			manager.SetCookies(uri, "{\"cookies\":[" + Cookie("c", "3", "cookies-two.test") + "]}");
 			Assert.Contains("c=3", manager.GetCookieHeader(uri));
 			Assert.DoesNotContain("d=", manager.GetCookieHeader(uri));
+		}
+
+		[Fact]
+		public void CookieExpiryTravelsAsUtcSecondsInAnyTimeZone()
+		{
+			var zone = Environment.GetEnvironmentVariable("TZ");
+			Environment.SetEnvironmentVariable("TZ", "Europe/Stockholm");
+			TimeZoneInfo.ClearCachedData();
+			try
+			{
+				const string uri = "http://cookies-four.test/";
+				var manager = new SessionManager();
+				manager.SetCookieHeader(uri, "f=6; expires=Fri, 01 Jan 2100 00:00:00 GMT");
+				manager.SetCookies(uri, "{\"cookies\":[" + Cookie("g", "7", "cookies-four.test") + "]}");
+				var cookies = JObject.Parse(new SessionManager().GetCookies(uri))["cookies"];
+				Assert.Equal(4102444800, (double) cookies.Single(c => (string) c["name"] == "f")["expires"]);
+				Assert.Equal(4102444800, (double) cookies.Single(c => (string) c["name"] == "g")["expires"]);
+			}
+			finally
+			{
+				Environment.SetEnvironmentVariable("TZ", zone);
+				TimeZoneInfo.ClearCachedData();
+			}
 		}
 	}
 }

@@ -1,7 +1,7 @@
 /*
  * Provides object-to-JSON and JSON-to-object helpers built on DataContractJsonSerializer, exposed
  * as extension methods on object and string. ToJson goes through ToJsonStream, which serializes
- * into a rewound MemoryStream whose bytes are then decoded with Encoding.Default. FromJsonString
+ * into a rewound MemoryStream whose UTF-8 bytes are then decoded as UTF-8. FromJsonString
  * and FromJson both go through Deserialize, which encodes the text as UTF-16 before handing it to
  * the serializer. The serialized types must be ones DataContractJsonSerializer accepts.
  */
@@ -23,7 +23,7 @@ namespace Nordalix.Web
             // The stream is disposed here once its bytes have been copied out by ToArray.
             using (System.IO.MemoryStream stream = value.ToJsonStream())
             {
-                result = System.Text.Encoding.Default.GetString(stream.ToArray());
+                result = System.Text.Encoding.UTF8.GetString(stream.ToArray());
             }
             return result;
         }

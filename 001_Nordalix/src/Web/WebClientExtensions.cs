@@ -1,7 +1,7 @@
 /*
  * Adds a Post helper to WebClient that sends an object as a JSON body and returns the response
  * parsed into a given class. The payload goes through ToJson, and the response text through
- * FromJsonString, both using Encoding.Default for the byte conversion. The string overload only
+ * FromJsonString, both using UTF-8 for the byte conversion. The string overload only
  * builds the Uri and delegates to the Uri overload.
  */
 using System;
@@ -28,10 +28,10 @@ namespace Nordalix.Web
             // The header stays set on this WebClient, so later requests through the same client
             // also send it.
             client.Headers["Content-Type"] = "application/json";
-            byte[] resultBytes = client.UploadData(uri, "POST", Encoding.Default.GetBytes(payload.ToJson()));
+            byte[] resultBytes = client.UploadData(uri, "POST", Encoding.UTF8.GetBytes(payload.ToJson()));
             // The call is synchronous, so an HTTP error status surfaces as the WebException thrown
             // by UploadData before this parsing runs.
-            return Encoding.Default.GetString(resultBytes).FromJsonString<Response>();
+            return Encoding.UTF8.GetString(resultBytes).FromJsonString<Response>();
         }
 
         /// <summary>

@@ -94,6 +94,7 @@ namespace Nordalix.Data.Components.Wrapper
 		static System.Net.CookieContainer CookieContainer = CreateCookieContainer();
 
 		private static readonly object guardWinINET = new Object();
+		private static readonly object guardCookies = new Object();
 
 		static CookieManager()
 		{
@@ -108,7 +109,7 @@ namespace Nordalix.Data.Components.Wrapper
 		public static System.Net.CookieContainer GetCookieContainer(Uri server)
 		{
 			var cookies = CreateCookieContainer();
-			lock (CookieContainer)
+			lock (guardCookies)
 			{
 				cookies.Add(CookieContainer.GetCookies(server));
 			}
@@ -129,7 +130,7 @@ namespace Nordalix.Data.Components.Wrapper
 
 		public static String GetCookieHeader(Uri server)
 		{
-			lock (CookieContainer)
+			lock (guardCookies)
 			{
 				return CookieContainer.GetCookieHeader(server);
 			}
@@ -155,7 +156,7 @@ namespace Nordalix.Data.Components.Wrapper
 			// check of identity.
 
 			CookieCollection existingCookies;
-			lock (CookieContainer)
+			lock (guardCookies)
 			{
 				existingCookies = CookieContainer.GetCookies(server);
 			}
@@ -180,7 +181,7 @@ namespace Nordalix.Data.Components.Wrapper
 			{
 				// The obvious one, simply track cookies we've received,
 				// the internal consumer has covered much more ground.
-				lock (CookieContainer)
+				lock (guardCookies)
 				{
 					foreach (System.Net.Cookie cookie in actualCookies)
 					{
@@ -205,7 +206,7 @@ namespace Nordalix.Data.Components.Wrapper
 
 		public static System.Collections.Generic.IEnumerable<System.Net.Cookie> GetCookies(Uri server)
 		{
-			lock (CookieContainer)
+			lock (guardCookies)
 			{
 				return CookieContainer.GetCookies(server).Cast<System.Net.Cookie>();
 			}
@@ -274,7 +275,7 @@ namespace Nordalix.Data.Components.Wrapper
 
 		public static void ClearCookies()
 		{
-			lock (CookieContainer)
+			lock (guardCookies)
 			{
 				CookieContainer = CreateCookieContainer();
 			}

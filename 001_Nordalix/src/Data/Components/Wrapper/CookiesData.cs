@@ -59,7 +59,7 @@ namespace Nordalix.Data.Components.Wrapper
 					? 0
 					: cookie.Expires == DateTime.MinValue
 					? -1
-					: (cookie.Expires.Subtract(unixEpoch).TotalSeconds),
+					: (cookie.Expires.ToUniversalTime().Subtract(unixEpoch).TotalSeconds),
 				Secure = cookie.Secure,
 				Origin = "system",
 			};
@@ -85,7 +85,7 @@ namespace Nordalix.Data.Components.Wrapper
 			{
 				try
 				{
-					result.Expires = unixEpoch.AddSeconds(Expires);
+					result.Expires = unixEpoch.AddSeconds(Expires).ToLocalTime();
 				}
 				catch (Exception e)
 				{

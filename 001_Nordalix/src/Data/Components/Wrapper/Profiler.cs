@@ -27,10 +27,12 @@ namespace Nordalix.Data.Components.Wrapper
 		/// <returns></returns>
 		public static object GetValue(string name, object defaultValue)
 		{
-			var key = Registry.CurrentUser.OpenSubKey(@"Software\Nordalix\Lime\Debug");
-			if (key != null)
+			using (var key = Registry.CurrentUser.OpenSubKey(@"Software\Nordalix\Lime\Debug"))
 			{
-				return key.GetValue(name, defaultValue);
+				if (key != null)
+				{
+					return key.GetValue(name, defaultValue);
+				}
 			}
 			return defaultValue;
 		}

@@ -553,7 +553,7 @@ namespace Nordalix.Data.Components.Wrapper
                     request.Headers.Add("X-LDCMC-Timeout", ((int)(this.Timeout ?? ConnectionTimeout).TotalMilliseconds).ToString());
                     request.Headers.Add("X-Lime-FailFastAndRetry", TraceId);
                     request.Headers.Add("x-amzn-trace-id", string.Format("Root=1-{0:0}-{1}",
-                        (DateTime.Now.Subtract(unixEpoch)).TotalSeconds, TraceId));
+                        (DateTime.UtcNow.Subtract(unixEpoch)).TotalSeconds, TraceId));
 
                     if (Relay.SkipCertificateValidation(request.RequestUri)) {
                         request.ServerCertificateValidationCallback
@@ -694,7 +694,7 @@ namespace Nordalix.Data.Components.Wrapper
                                             }
 
                                             if (code == unchecked((int)0x80041002)) {
-                                                payload.Add("Recommendation", "Ensure that caches in LDC are updated, manual workaround via LISA:\r\n\t1 - Open designer\r\n\t2 - Choose any random card\r\n\t3 - Add a random field\r\n\t4 - Save\r\n\t5 - Remove field\r\n\t6 - Save\r\n\t7 - Restart Lime CRM Desktop");
+                                                payload["Recommendation"] = "Ensure that caches in LDC are updated, manual workaround via LISA:\r\n\t1 - Open designer\r\n\t2 - Choose any random card\r\n\t3 - Add a random field\r\n\t4 - Save\r\n\t5 - Remove field\r\n\t6 - Save\r\n\t7 - Restart Lime CRM Desktop";
                                             }
 
                                             if (message == "Undefined error.") {
@@ -719,7 +719,7 @@ namespace Nordalix.Data.Components.Wrapper
                                                 error.Data["Origin"] = "Database";
                                                 if (message.Contains("deadlock")) {
                                                     rawException = new DeadlockException(message, rawException, code);
-                                                    payload.Add("Recommendation", "Retry operation later, the database is currently locked by other operations.");
+                                                    payload["Recommendation"] = "Retry operation later, the database is currently locked by other operations.";
                                                 } else if (!payload.ContainsKey("Recommendation")) {
                                                     payload.Add("Recommendation", "Review SQL-configuration in LISA.");
                                                 }
@@ -727,12 +727,12 @@ namespace Nordalix.Data.Components.Wrapper
 
                                             if (code == unchecked((int)0x81024389)) {
                                                 error.Data["Origin"] = "Database";
-                                                payload.Add("Recommendation", "The session list in Lime CRM backend is corrupted. Restart Lime CRM Desktop and login again.\r\n\r\nDatabase administrator can reset invalid sessions using:\r\nUPDATE [session] SET [active]=0, [status]=3 WHERE [active]=1");
+                                                payload["Recommendation"] = "The session list in Lime CRM backend is corrupted. Restart Lime CRM Desktop and login again.\r\n\r\nDatabase administrator can reset invalid sessions using:\r\nUPDATE [session] SET [active]=0, [status]=3 WHERE [active]=1";
                                             }
                                             
                                             if (code == unchecked((int)0x8007000E) || code == unchecked((int)0x800706BE) || code == unchecked((int)0x800705AF)) {
                                                 error.Data["Origin"] = "LDC";
-                                                payload.Add("Recommendation", "Intermittent backend error, retry.");
+                                                payload["Recommendation"] = "Intermittent backend error, retry.";
 
                                                 rawException = new IntermittentException(message, rawException, code);
                                             }
@@ -1081,7 +1081,7 @@ namespace Nordalix.Data.Components.Wrapper
                 : base(RelayException.MergeMessages(innerException), innerException) {
                 HResult = HresultFromStatus(statusCode);
 
-                Relay.GatewayTimeouts++;
+                Interlocked.Increment(ref Relay.GatewayTimeouts);
             }
         }
 
@@ -1276,7 +1276,7 @@ namespace Nordalix.Data.Components.Wrapper
             this.SessionIdentifier = string.Empty;
         }
 
-        private static int GatewayTimeouts { get; set; }
+        private static int GatewayTimeouts;
 
         public static int CheckGatewayTimeouts() {
             try {
@@ -1301,7 +1301,7 @@ namespace Nordalix.Data.Components.Wrapper
 
         public Uri BuildFullServerUri(string newUri)
         {
-            var newServer = new Uri(newUri);
+            var newServer = new Uri(newUri, UriKind.RelativeOrAbsolute);
 
             if (_server != null) {
                 if (newServer.IsAbsoluteUri == false) {

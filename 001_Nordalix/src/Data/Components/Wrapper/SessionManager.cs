@@ -36,7 +36,7 @@ namespace Nordalix.Data.Components.Wrapper
 			var result = new List<Cookie>();
 
 			var cookies = CookieManager.GetCookies(serverUri);
-			if (cookies.Any())
+			if (cookies.Any() || GetCommonCookies(serverUri).Any())
 			{
 				var knownCookies = GetCommonCookies(serverUri);
 				lock (knownCookies)

@@ -54,6 +54,15 @@ namespace Nordalix.MicrosoftOffice.Tests
 		}
 
 		[Fact]
+		public void OpeningAnUnsupportedExtensionFailsAndLogsTheException()
+		{
+			var log = Path.Combine(Path.GetTempPath(), "nordalix-logs", "MicrosoftOffice.log");
+			var before = File.Exists(log) ? File.ReadAllLines(log).Length : 0;
+			var error = Assert.Throws<OfficeException>(() => ((IDocumentViewer) Addin).Open(new Document { Name = "letter", Extension = "docx" }));
+			Assert.Contains(File.ReadAllLines(log).Skip(before), line => line.Contains("ERROR") && line.Contains(typeof(OfficeException).FullName + ": " + error.Message));
+		}
+
+		[Fact]
 		public void CreateFromATemplateNoManagerOpensKeepsItAsItIs()
 		{
 			var template = Path.Combine(Path.GetTempPath(), "letter.docx");

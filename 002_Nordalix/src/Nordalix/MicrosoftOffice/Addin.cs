@@ -41,7 +41,8 @@ namespace Nordalix.MicrosoftOffice
 
 		Document IDocumentFactory.Create(Record record, DocumentTemplate template)
 		{
-			var tempFilename = System.IO.Path.GetTempFileName() + template.Extension.AsFileExtension();
+			var tempBasename = System.IO.Path.GetTempFileName();
+			var tempFilename = tempBasename + template.Extension.AsFileExtension();
 			template.Save(tempFilename);
 
 			try
@@ -61,6 +62,7 @@ namespace Nordalix.MicrosoftOffice
 			try
 			{
 				System.IO.File.Delete(tempFilename);
+				System.IO.File.Delete(tempBasename);
 			}
 			catch (Exception ex)
 			{

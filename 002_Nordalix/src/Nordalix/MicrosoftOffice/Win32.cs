@@ -7,7 +7,7 @@ namespace Nordalix.MicrosoftOffice
     {
         public const int MB_YESNO = 4;
         public const int MB_QUESTIONICON = 32;
-        public const int MB_SETFOREGROUND = 262144;
+        public const int MB_SETFOREGROUND = 65536;
         public const int MB_TOPMOST = 262144;
 
         public const int IDYES = 6;

@@ -121,12 +121,13 @@ namespace Nordalix.MicrosoftOffice.OfficeApplications
 			fileName.VerifyFileName();
 			replacer.VerifyFunc();
 			Microsoft.Office.Interop.PowerPoint.Application app = null;
+			Presentation presentation = null;
 			try
 			{
 				app = new Microsoft.Office.Interop.PowerPoint.Application();
 				// Opened writable and without a window, because the result is saved back over the
 				// same file.
-				var presentation = app.Presentations.Open(fileName, MsoTriState.msoFalse, MsoTriState.msoFalse, MsoTriState.msoFalse);
+				presentation = app.Presentations.Open(fileName, MsoTriState.msoFalse, MsoTriState.msoFalse, MsoTriState.msoFalse);
 				//replace foreach slide in the document
 				foreach (Slide slide in presentation.Slides)
 				{
@@ -145,13 +146,13 @@ namespace Nordalix.MicrosoftOffice.OfficeApplications
 					// passed to PerformReplacement.
 					Utils.PerformReplacement(Utils.TryGetValue(property), replacer, new Action<string>(t => property.Value = t));
 				}
-				// Save overwrites the original file before Close. If anything above throws, both
-				// are skipped, but the finally block still runs.
+				// Save overwrites the original file. If anything above throws, Save is skipped, and
+				// the finally block closes the presentation unsaved.
 				presentation.Save();
-				presentation.Close();
 			}
 			finally
 			{
+				presentation?.Close();
 				//we need to kill this if it is empty
 				if (app != null)
 				{

@@ -36,9 +36,9 @@ namespace Nordalix.Data.Components.Wrapper
 			var result = new List<Cookie>();
 
 			var cookies = CookieManager.GetCookies(serverUri);
-			if (cookies.Any() || GetCommonCookies(serverUri).Any())
+			var knownCookies = GetCommonCookies(serverUri);
+			if (cookies.Any() || knownCookies.Any())
 			{
-				var knownCookies = GetCommonCookies(serverUri);
 				lock (knownCookies)
 				{
 					foreach (var cookie in cookies)

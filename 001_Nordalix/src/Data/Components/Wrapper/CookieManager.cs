@@ -264,7 +264,7 @@ namespace Nordalix.Data.Components.Wrapper
 				}
 				catch (EntryPointNotFoundException)
 				{
-					var result = InternetSetCookieEx(server.AbsoluteUri, cookie.Name, cookie.Value, cookie.HttpOnly ? (InternetCookieFlags)0x2000 /* INTERNET_COOKIE_HTTPONLY */ : 0, IntPtr.Zero);
+					var result = InternetSetCookieEx(server.AbsoluteUri, cookie.Name, cookie.Value, cookie.HttpOnly ? InternetCookieFlags.INTERNET_COOKIE_HTTPONLY : 0, IntPtr.Zero);
 				}
 			}
 			catch (Exception e)

@@ -47,7 +47,7 @@ namespace Nordalix.Data.Components.Wrapper
 
 				if (!response.Success)
 				{
-					Marshal.ThrowExceptionForHR(unchecked((int)0x80131509));
+					Marshal.ThrowExceptionForHR(Session.HresultLogininvalid);
 				}
 			}
 			catch (WebException wex)
@@ -55,9 +55,9 @@ namespace Nordalix.Data.Components.Wrapper
 				var response = wex.Response as HttpWebResponse;
 				if (response != null && response.StatusCode == HttpStatusCode.ServiceUnavailable)
 				{
-					Marshal.ThrowExceptionForHR(unchecked((int)0x80048014));
+					Marshal.ThrowExceptionForHR(Session.HresultServiceUnavailable);
 				}
-				Marshal.ThrowExceptionForHR(unchecked((int)0x800706BA));
+				Marshal.ThrowExceptionForHR(Session.HresultServerNotAvailable);
 			}
 		}
 	}

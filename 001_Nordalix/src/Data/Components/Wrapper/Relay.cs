@@ -801,7 +801,7 @@ namespace Nordalix.Data.Components.Wrapper
                                     throw new DefinitiveException(error, unchecked((int)0x8102438A));
                                 } else {
                                     // Password is invalid, user is unauthorized.
-                                    throw new DefinitiveException(error, unchecked((int)0x81044309));
+                                    throw new DefinitiveException(error, Session.HresultInvalidPassword);
                                 }
 
                             case HttpStatusCode.NotFound:
@@ -846,7 +846,7 @@ namespace Nordalix.Data.Components.Wrapper
                                 throw new DefinitiveException(rawException, (error.HResult != rawException.HResult) ? rawException.HResult : unchecked((int)0x801901F4));
 
                             case HttpStatusCode.ServiceUnavailable:
-                                throw new IntermittentException(rawException, unchecked((int)0x80048014));
+                                throw new IntermittentException(rawException, Session.HresultServiceUnavailable);
 
                             case HttpStatusCode.BadGateway:
                             case HttpStatusCode.GatewayTimeout:
@@ -911,7 +911,7 @@ namespace Nordalix.Data.Components.Wrapper
                         case WebExceptionStatus.ConnectFailure:
                         case WebExceptionStatus.ProxyNameResolutionFailure:
                             error.Data["Origin"] = "Network";
-                            throw new IntermittentException(error, unchecked((int)0x800706BA));
+                            throw new IntermittentException(error, Session.HresultServerNotAvailable);
 
                         case WebExceptionStatus.Timeout:
                             error.Data["Origin"] = "Communication";
@@ -923,7 +923,7 @@ namespace Nordalix.Data.Components.Wrapper
                         case WebExceptionStatus.ConnectionClosed:
                         case WebExceptionStatus.KeepAliveFailure:
                             error.Data["Origin"] = "Communication";
-                            throw new IntermittentException(error, unchecked((int)0x800706BA));
+                            throw new IntermittentException(error, Session.HresultServerNotAvailable);
                     }
 
                     // Unknown error

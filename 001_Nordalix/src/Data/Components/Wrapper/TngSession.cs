@@ -172,7 +172,7 @@ namespace Nordalix.Data.Components.Wrapper
 			}
 			catch (Exception e)
 			{
-				throw new Relay.RelayException(e.Message, e, -2130492591);
+				throw new Relay.RelayException(e.Message, e, Session.HresultSingleSignOnFailed);
 			}
 		}
 
@@ -267,7 +267,7 @@ namespace Nordalix.Data.Components.Wrapper
 					}
 					catch (Exception e)
 					{
-						throw new Relay.RelayException("Username and password must be specified.", e, -2130427127);
+						throw new Relay.RelayException("Username and password must be specified.", e, Session.HresultInvalidPassword);
 					}
 				}
 				else if (Password.StartsWith("sspi://"))
@@ -292,7 +292,7 @@ namespace Nordalix.Data.Components.Wrapper
 				}
 				catch (Exception fnfe) when (fnfe is System.IO.FileNotFoundException || fnfe.InnerException is System.IO.FileNotFoundException)
 				{
-					throw new Relay.RelayException(fnfe.Message, fnfe, -2130558207);
+					throw new Relay.RelayException(fnfe.Message, fnfe, Session.HresultDatabaseDoesNotExist);
 				}
 			}
 

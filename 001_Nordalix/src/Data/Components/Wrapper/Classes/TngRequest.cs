@@ -240,7 +240,7 @@ namespace Nordalix.Data.Components.Wrapper.Classes
 					break;
 
 				case HttpStatusCode.ServiceUnavailable:
-					hResult = unchecked((int)0x80048014);
+					hResult = Session.HresultServiceUnavailable;
 					break;
 			}
 			if (hResult != 0)

@@ -33,12 +33,12 @@ namespace Nordalix.Web
             // The serializer is built from the runtime type, so a null value throws a
             // NullReferenceException before anything is written.
             var serializer = new System.Runtime.Serialization.Json.DataContractJsonSerializer(value.GetType());
-            var stream1 = new MemoryStream();
-            serializer.WriteObject(stream1, value);
+            var stream = new MemoryStream();
+            serializer.WriteObject(stream, value);
             // The stream is rewound so the caller reads from the first byte. The caller owns the
             // returned stream and must dispose it.
-            stream1.Seek(0, System.IO.SeekOrigin.Begin);
-            return stream1;
+            stream.Seek(0, System.IO.SeekOrigin.Begin);
+            return stream;
         }
 
 

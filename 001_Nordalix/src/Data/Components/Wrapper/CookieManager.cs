@@ -217,8 +217,7 @@ namespace Nordalix.Data.Components.Wrapper
 			try
 			{
 				var ts = time.Year >= 1601 ? time.ToFileTime() : 0;
-				var ft = new System.Runtime.InteropServices.ComTypes.FILETIME { dwHighDateTime = (int)(ts >> 32), dwLowDateTime = (int)(ts & 0xFFFFFFFFL) };
-				return ft;
+				return new System.Runtime.InteropServices.ComTypes.FILETIME { dwHighDateTime = (int)(ts >> 32), dwLowDateTime = (int)(ts & 0xFFFFFFFFL) };
 			}
 			catch (Exception e)
 			{
@@ -260,11 +259,11 @@ namespace Nordalix.Data.Components.Wrapper
 
 				try
 				{
-					var result = InternetSetCookieEx2(server.AbsoluteUri, ref ic2, null, InternetCookieFlags.INTERNET_COOKIE_NON_SCRIPT, out var state);
+					InternetSetCookieEx2(server.AbsoluteUri, ref ic2, null, InternetCookieFlags.INTERNET_COOKIE_NON_SCRIPT, out var state);
 				}
 				catch (EntryPointNotFoundException)
 				{
-					var result = InternetSetCookieEx(server.AbsoluteUri, cookie.Name, cookie.Value, cookie.HttpOnly ? InternetCookieFlags.INTERNET_COOKIE_HTTPONLY : 0, IntPtr.Zero);
+					InternetSetCookieEx(server.AbsoluteUri, cookie.Name, cookie.Value, cookie.HttpOnly ? InternetCookieFlags.INTERNET_COOKIE_HTTPONLY : 0, IntPtr.Zero);
 				}
 			}
 			catch (Exception e)

@@ -254,8 +254,8 @@ namespace Nordalix.Data.Components.Wrapper
             private static void RecordDurations(Exception exception, Stopwatch attemptWatch, Stopwatch totalWatch)
             {
                 attemptWatch.Stop();
-                exception.Data[(object)"Attempt-Duration"] = $"{attemptWatch.ElapsedMilliseconds} ms (this attempt, back-off excluded)";
-                exception.Data[(object)"Total-Duration"] = $"{totalWatch.ElapsedMilliseconds} ms (all attempts, back-off included)";
+                exception.Data["Attempt-Duration"] = $"{attemptWatch.ElapsedMilliseconds} ms (this attempt, back-off excluded)";
+                exception.Data["Total-Duration"] = $"{totalWatch.ElapsedMilliseconds} ms (all attempts, back-off included)";
             }
 
             void InternalExecute()
@@ -304,7 +304,7 @@ namespace Nordalix.Data.Components.Wrapper
 
                                 // A response carrying an application error envelope is a handled
                                 // outcome reported back to the caller, not a communication fault.
-                                if (FindRootException<WebException>(error)?.Data[(object) ReachKey] is Reach reach && reach == Reach.Delivered) {
+                                if (FindRootException<WebException>(error)?.Data[ReachKey] is Reach reach && reach == Reach.Delivered) {
                                     tolerated = true;
                                 }
 
@@ -580,7 +580,7 @@ namespace Nordalix.Data.Components.Wrapper
 
                             using (var stream = new StreamWriter(request.GetRequestStream()))
                             {
-                            stream.Write((string)Payload);
+                            stream.Write(stringPayload);
                             }
                         }
                         else if (Payload is byte[] binaryPayload)

@@ -68,7 +68,7 @@ namespace Nordalix.Data.Components.Wrapper
 			{
 				if (String.IsNullOrWhiteSpace(_relay.Locale))
 				{
-					_relay.Locale = (String)_relay.GetPropertyValue<string>("Language");
+					_relay.Locale = _relay.GetPropertyValue<string>("Language");
 				}
 				return _relay.Locale;
 			}

@@ -752,8 +752,8 @@ namespace Nordalix.Data.Components.Wrapper
                                         }
                                     }
                                 }
-                            } catch(Exception error2) {
-                                Trace.WriteLine($"Failed to exctract additional defails from JSON error:\n{error2}\nContent:\n{Response.Value}");
+                            } catch(Exception parseError) {
+                                Trace.WriteLine($"Failed to exctract additional defails from JSON error:\n{parseError}\nContent:\n{Response.Value}");
                                 rawException.Data.Add("Content", Response.Value);
                             }
                         }
@@ -879,10 +879,10 @@ namespace Nordalix.Data.Components.Wrapper
 
                                 break;
                         }
-                    } catch (Exception error3) when (reach == Reach.NotDelivered && (int)Response.StatusCode >= 500 && !(error3 is IntermittentException)) {
+                    } catch (Exception statusError) when (reach == Reach.NotDelivered && (int)Response.StatusCode >= 500 && !(statusError is IntermittentException)) {
                         // A 5xx that never reached the application is remapped to its
                         // retriable equivalent.
-                        throw new IntermittentException(error3, HresultFromStatus(Response.StatusCode));
+                        throw new IntermittentException(statusError, HresultFromStatus(Response.StatusCode));
                     }
 
                     if (rawException != error) {

@@ -282,8 +282,8 @@ namespace Nordalix.MicrosoftOffice.OfficeApplications
 			// Collected before anything closes. An application hosting exactly one presentation at
 			// this point is marked for quitting, while one also hosting other presentations is
 			// left running.
-			List<Microsoft.Office.Interop.PowerPoint.Application> apps = (from wb in _mOpenPresentations.Values
-					   select wb.Application).Where(app => app.Presentations.Count == 1).ToList();
+			List<Microsoft.Office.Interop.PowerPoint.Application> apps = (from presentation in _mOpenPresentations.Values
+					   select presentation.Application).Where(app => app.Presentations.Count == 1).ToList();
 			Debug.WriteLine("Closing '" + presentations.Count + "' presentations with '" + apps.Count + " instances");
 			foreach (var presentation in presentations)
 			{

@@ -9,7 +9,7 @@ using Xunit;
 namespace Nordalix.Data.Tests
 {
 	/// <summary>
-	/// One test a job: administration, files and metadata, through the COM classes against the stand-in.
+	/// Administration, files and metadata, end to end through the COM classes against the stand-in.
 	/// </summary>
 	public class AdminJobTests : IDisposable
 	{
@@ -19,7 +19,7 @@ namespace Nordalix.Data.Tests
 		public void Dispose() => _crm.Dispose();
 
 		[Fact]
-		public void D6_AdministerUsersGroupsSettingsTemplatesAndFiles()
+		public void AdministerUsersGroupsSettingsTemplatesAndFiles()
 		{
 			var database = new Database { Server = _crm.Url, SessionIdentifier = _id };
 			database.AddDatabase("<database><user username='eve' name='Eve' password='x'/><group name='Support'/></database>");
@@ -47,7 +47,7 @@ namespace Nordalix.Data.Tests
 		}
 
 		[Fact]
-		public void D7_AdministerTheServersDatabases()
+		public void AdministerTheServersDatabases()
 		{
 			var system = new LDCSystem { Server = _crm.Url, SessionIdentifier = _id };
 			system.AddDatabase("support", "support_db", "db.local", "sa", "pw");
@@ -73,7 +73,7 @@ namespace Nordalix.Data.Tests
 		}
 
 		[Fact]
-		public void D8_StoreAndFetchFiles()
+		public void StoreAndFetchFiles()
 		{
 			var file = new File { Server = _crm.Url, SessionIdentifier = _id };
 			object fileId = null, timestamp = null;
@@ -103,7 +103,7 @@ namespace Nordalix.Data.Tests
 		}
 
 		[Fact]
-		public void D9_ReadDatabaseAndServerMetadata()
+		public void ReadDatabaseAndServerMetadata()
 		{
 			var metadata = new DatabaseMetadata { Server = _crm.Url, SessionIdentifier = _id };
 			Assert.Equal("<features>\r\n  <feature name=\"import-ui\" />\r\n  <feature name=\"search\" />\r\n</features>".Replace("\r\n", Environment.NewLine), metadata.GetFeatures());

@@ -12,7 +12,7 @@ using Xunit;
 namespace Nordalix.Data.Tests
 {
 	/// <summary>
-	/// One test a job of the data-access library, through its COM classes against the server stand-in.
+	/// The data-access library end to end, through its COM classes against the server stand-in.
 	/// </summary>
 	public class DataJobTests : IDisposable
 	{
@@ -27,7 +27,7 @@ namespace Nordalix.Data.Tests
 		}
 
 		[Fact]
-		public void D1_LoginAndReadTheSession()
+		public void LoginAndReadTheSession()
 		{
 			var session = _crm.Login(out var id);
 			Assert.False(string.IsNullOrEmpty(id));
@@ -49,14 +49,14 @@ namespace Nordalix.Data.Tests
 			Assert.Equal("", session.HealthCheck());
 
 			session.SetPassword("secret", "newer");
-			session.AddToLog(id, ldcLogTypeEnum.ldcLogTypeWarning, "tests", "D1", "7", "Password changed");
+			session.AddToLog(id, ldcLogTypeEnum.ldcLogTypeWarning, "tests", "LoginAndReadTheSession", "7", "Password changed");
 			session.Refresh();
 			Assert.Equal("admin", _crm.Login(out _, "admin", "newer").Username);
 			Assert.Contains(_crm.Server.State.Log, line => line.Contains("Password changed"));
 		}
 
 		[Fact]
-		public void D2_LogoutEndsTheSessionAndClearsCookies()
+		public void LogoutEndsTheSessionAndClearsCookies()
 		{
 			var session = _crm.Login(out var id);
 			var manager = new SessionManager();
@@ -74,7 +74,7 @@ namespace Nordalix.Data.Tests
 		}
 
 		[Fact]
-		public void D3_ReadRecords()
+		public void ReadRecords()
 		{
 			_crm.Login(out var id);
 			var access = new DataAccess { Server = _crm.Url, SessionIdentifier = id };
@@ -91,7 +91,7 @@ namespace Nordalix.Data.Tests
 		}
 
 		[Fact]
-		public void D4_ReadTheDataStructureAndAttributes()
+		public void ReadTheDataStructureAndAttributes()
 		{
 			_crm.Login(out var id);
 			var structure = XElement.Parse((string)new DataStructure { Server = _crm.Url, SessionIdentifier = id }.XML());
@@ -107,7 +107,7 @@ namespace Nordalix.Data.Tests
 		}
 
 		[Fact]
-		public void D5_CreateAndUpdateRecordsRunProceduresAndSendABatch()
+		public void CreateAndUpdateRecordsRunProceduresAndSendABatch()
 		{
 			_crm.Login(out var id);
 			var update = new DataUpdate { Server = _crm.Url };
@@ -137,7 +137,7 @@ namespace Nordalix.Data.Tests
 		}
 
 		[Fact]
-		public void D10_ShareTheSessionCookiesWithOtherHttpStacks()
+		public void ShareTheSessionCookiesWithOtherHttpStacks()
 		{
 			_crm.Login(out var id);
 			var manager = new SessionManager();

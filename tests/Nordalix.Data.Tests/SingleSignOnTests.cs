@@ -17,7 +17,7 @@ namespace Nordalix.Data.Tests
 		}
 
 		[Fact]
-		public void D1_SingleSignOnLogsInTheUserRunningTheProcess()
+		public void SingleSignOnLogsInTheUserRunningTheProcess()
 		{
 			((JArray)_crm.Server.State.Data["databases"]["sales"]["users"]).Add(new JObject { ["id"] = 9, ["username"] = Environment.UserName, ["password"] = "", ["admin"] = false, ["language"] = "en_us", ["groups"] = new JArray(2) });
 			var session = new Session { Server = _crm.Url };

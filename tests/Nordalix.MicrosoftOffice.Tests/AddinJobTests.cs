@@ -80,12 +80,12 @@ namespace Nordalix.MicrosoftOffice.Tests
 	}
 
 	/// <summary>
-	/// One test a job of the add-in, through its COM interfaces as the host calls them.
+	/// The add-in end to end, through its COM interfaces as the host calls them.
 	/// </summary>
 	public class AddinJobTests : ConnectedAddin
 	{
 		[Fact]
-		public void A1_ConnectAndDisconnect()
+		public void ConnectAndDisconnect()
 		{
 			Assert.True(((IDocumentFactory) Addin).Supports(DocumentFactorySupportsEnum.lkDocumentFactorySupportsExtension, "pptx"));
 			Assert.Equal("Microsoft Office integration", Localization.GetString("Addin", "Name"));
@@ -99,7 +99,7 @@ namespace Nordalix.MicrosoftOffice.Tests
 		}
 
 		[Fact]
-		public void A2_CreateADocumentFromATemplate()
+		public void CreateADocumentFromATemplate()
 		{
 			var document = Create();
 			Assert.Equal("template", document.Name);
@@ -113,7 +113,7 @@ namespace Nordalix.MicrosoftOffice.Tests
 		}
 
 		[Fact]
-		public void A4_PrintADocument()
+		public void PrintADocument()
 		{
 			var document = Create();
 			var output = new StringWriter();

@@ -18,7 +18,7 @@ namespace Nordalix.MicrosoftOffice.Tests
 		}
 
 		[Fact]
-		public void A3_OpenADocumentAndCheckItInWhenPowerPointClosesIt()
+		public void OpenADocumentAndCheckItInWhenPowerPointClosesIt()
 		{
 			var document = Create();
 			((IDocumentViewer) Addin).Open(document);
@@ -39,7 +39,7 @@ namespace Nordalix.MicrosoftOffice.Tests
 		}
 
 		[Fact]
-		public void A5_LogoutWithNothingOpenAsksNothingAndDisconnectionSavesWhatIsOpen()
+		public void LogoutWithNothingOpenAsksNothingAndDisconnectionSavesWhatIsOpen()
 		{
 			Assert.False(Host.Logout());
 
